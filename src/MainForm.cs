@@ -354,48 +354,7 @@ namespace DRG.DRGInterfaceClient
             int ok = 0, fail = 0;
             foreach (var hosp in list)
             {
-                // 每家机构身份不同，BUSI 也随机构走
-                var session = SessionBuilder.Build(hosp, Config.Current.SessionDefaults);
-                var cfgResp = await DrgApiClient.GetSyncConfigAsync(hosp.hospCode, session);
-                if (!DrgApiClient.IsOk(cfgResp))
-                {
-                    Logger.Error($"机构 {hosp.descripts} 配置加载失败：{DrgApiClient.GetError(cfgResp)}", null);
-                    fail++;
-                    continue;
-                }
-                var cfg = DrgApiClient.ParseSyncConfig(DrgApiClient.GetResult(cfgResp));
-                var (syncStart, syncEnd) = DrgApiClient.ComputeDateRange(cfg.syncType, cfg.lookbackDays, Config.Current.FullSyncStartDays);
-
-                // 按天拆分：02010067 一次只支持 2 天，多天区间逐天各调一次
-                var batches = DrgApiClient.SplitByDay(syncStart, syncEnd);
-                Logger.Info($"开始同步 机构={hosp.descripts} syncType={cfg.syncType} 区间[{syncStart},{syncEnd}] 拆分为 {batches.Count} 批（按天执行 02010067）");
-
-                int dayOk = 0, dayFail = 0;
-                foreach (var b in batches)
-                {
-                    // When the config gives no synFlag, "Y" is sent.
-                    var resp = await DrgApiClient.GetInpatientDataAsync(hosp.hospCode, b.Item1, b.Item2, cfg.synFlag ?? "Y", session);
-                    if (DrgApiClient.IsOk(resp))
-                    {
-                        dayOk++;
-                        Logger.Info($"机构 {hosp.descripts} 日期 {b.Item1} 同步成功");
-                    }
-                    else
-                    {
-                        dayFail++;
-                        Logger.Error($"机构 {hosp.descripts} 日期 {b.Item1} 同步失败：{DrgApiClient.GetError(resp)}", null);
-                    }
-                }
-                if (dayFail == 0)
-                {
-                    Logger.Info($"机构 {hosp.descripts} 同步成功（{dayOk} 天全部成功）");
-                    ok++;
-                }
-                else
-                {
-                    Logger.Error($"机构 {hosp.descripts} 同步完成但存在失败：成功 {dayOk} 天，失败 {dayFail} 天", null);
-                    fail++;
-                }
+                if (await HeadlessRunner.SyncHospitalAsync(hosp)) ok++; else fail++;
             }
             Logger.Info($"批量同步完成：成功 {ok} 家，失败 {fail} 家（共 {list.Count} 家）");
         }
