@@ -34,6 +34,7 @@ namespace DRG.DRGInterfaceClient
         private SchedulerService _scheduler;
         private bool _exiting;
         private bool _bulkUpdating;
+        private bool _syncing;
 
         private static readonly Dictionary<string, string> FieldNames = new Dictionary<string, string>
         {
@@ -260,8 +261,8 @@ namespace DRG.DRGInterfaceClient
             {
                 // This session is rebuilt on each selection change but is never read in this file.
                 _session = SessionBuilder.Build(_previewHosp, Config.Current.SessionDefaults);
-                // Not awaited, so a slow or failing preview query never blocks checking. Responses
-                // can arrive out of order, and the last one to finish sets the displayed config.
+                // Not awaited, so a slow or failing preview query never blocks checking. A reply that
+                // arrives after the preview has moved to another institution is dropped.
                 LoadPreviewConfigAsync(_previewHosp); // fire-and-forget：预览查询失败不打断勾选
             }
             else
@@ -329,6 +330,7 @@ namespace DRG.DRGInterfaceClient
 
             var session = SessionBuilder.Build(hosp, Config.Current.SessionDefaults);
             var resp = await DrgApiClient.GetSyncConfigAsync(hosp.hospCode, session);
+            if (hosp != _previewHosp) return; // 预览机构已切换，丢弃过期应答
             if (!DrgApiClient.IsOk(resp))
             {
                 Logger.Error($"预览配置加载失败（机构 {hosp.descripts}）：{DrgApiClient.GetError(resp)}", null);
@@ -348,14 +350,21 @@ namespace DRG.DRGInterfaceClient
             if (InvokeRequired) { Invoke(new Action(() => DoSyncAsync())); return; }
             if (!EnsureEndpoint()) return;
             if (!EnsureHospitals(out var list)) return;
+            // 整点轮询或重复点击时，上一次批量同步未完成则不再并发执行
+            if (_syncing) { Logger.Info("上一次批量同步尚未完成，本次跳过"); return; }
+            _syncing = true;
 
             // Counts whole institutions. An institution counts as failed if its config fails to
             // load or if any single day fails, even when other days succeed.
             int ok = 0, fail = 0;
-            foreach (var hosp in list)
+            try
             {
-                if (await HeadlessRunner.SyncHospitalAsync(hosp)) ok++; else fail++;
+                foreach (var hosp in list)
+                {
+                    if (await HeadlessRunner.SyncHospitalAsync(hosp)) ok++; else fail++;
+                }
             }
+            finally { _syncing = false; }
             Logger.Info($"批量同步完成：成功 {ok} 家，失败 {fail} 家（共 {list.Count} 家）");
         }
 

@@ -72,6 +72,12 @@ namespace DRG.DRGInterfaceClient.Tests
                 Assert.Equal("预警标志: 是", Label(form, "warningFlag"));
                 Assert.Equal("状态: 停用", Label(form, "status"));
 
+                // A late reply for an institution no longer previewed leaves the display alone.
+                var load = typeof(MainForm).GetMethod("LoadPreviewConfigAsync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                var late = (Task)load.Invoke(form, new[] { Get<CheckedListBox>(form, "clbHospital").Items[0] });
+                Until(() => late.IsCompleted);
+                Assert.Equal("调度频率: 每周", Label(form, "frequency"));
+
                 Check(form, 2);
                 Click(form, "btnLoadConfig");
                 Until(() => Log(form).Contains("预览配置加载失败（机构 区妇幼保健院）"));
@@ -88,6 +94,7 @@ namespace DRG.DRGInterfaceClient.Tests
                 Until(() => Messages.Contains("请至少勾选一家医疗机构"));
 
                 Check(form, 0, 2);
+                Click(form, "btnSyncNow");
                 Click(form, "btnSyncNow");
                 Until(() => Log(form).Contains("批量同步完成：成功 1 家，失败 1 家（共 2 家）"));
                 Assert.Equal(new[] { 2, 1, 0 }.Select(d => $"46600083 {Day(d)} {Day(d)} Y"), Calls());
