@@ -109,15 +109,15 @@ namespace DRG.DRGInterfaceClient
             cfgLabelMap = new Dictionary<string, Label>();
             for (int i = 0; i < fields.Length; i++)
             {
-                int row = i % 4;
-                int col = i / 4;
+                int col = i % 4;
+                int row = i / 4;
                 var en = fields[i];
                 string cn;
                 FieldNames.TryGetValue(en, out cn);
                 var lbl = new Label
                 {
-                    Left = 12 + row * 180,
-                    Top = 22 + col * 40,
+                    Left = 12 + col * 180,
+                    Top = 22 + row * 40,
                     Width = 170,
                     Height = 32,
                     Text = (cn ?? en) + ": (未加载)",
