@@ -243,7 +243,7 @@ namespace DRG.DRGInterfaceClient
 
         private void OnHospitalItemCheck()
         {
-            // ItemCheck 事件触发时，IsItemChecked 尚未更新为最新状态，延到 BeginInvoke 再刷新
+            // ItemCheck 事件触发时，GetItemChecked 尚未更新为最新状态，延到 BeginInvoke 再刷新
             if (_bulkUpdating) return;
             // ItemCheck fires before the checked state changes, so the refresh is deferred until
             // after the change is applied; reading the checked items here would still show the old
@@ -341,7 +341,7 @@ namespace DRG.DRGInterfaceClient
             UpdateConfigDisplay(_syncConfig);
         }
 
-        /// <summary>批量同步：依次对勾选的每家机构查配置 + 执行 01040003（事件在调度线程触发，marshal 回 UI）。</summary>
+        /// <summary>批量同步：依次对勾选的每家机构查配置 + 执行 02010067（事件在调度线程触发，marshal 回 UI）。</summary>
         public async Task DoSyncAsync()
         {
             // The scheduler raises this event on its own thread. The call is re-posted to the UI
