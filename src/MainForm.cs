@@ -532,7 +532,7 @@ namespace DRG.DRGInterfaceClient
             {
                 // Log lines can come from non-UI threads. Invoke is synchronous, so the logging
                 // thread waits until the line has been appended.
-                txtLog.Invoke(new Action<string>(Logger_OnLog), new object[] { line });
+                txtLog.Invoke(new Action<string>(Logger_OnLog), line);
                 return;
             }
             txtLog.AppendText(line + Environment.NewLine);
